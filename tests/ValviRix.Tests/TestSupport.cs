@@ -50,6 +50,8 @@ public static class TestSupport
     {
         int port = FreePort();
         var server = Process.Start(StubInfo("serve", ServedRoot, port.ToString()))!;
+        // Its request log is read and dropped, so a full pipe never holds the server up.
+        server.BeginOutputReadLine();
         AppDomain.CurrentDomain.ProcessExit += (_, _) => server.Kill();
         using var http = new HttpClient();
         for (int i = 0; ; i++)

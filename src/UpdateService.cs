@@ -365,7 +365,12 @@ public sealed class UpdateService
             legCts.CancelAfter(TimeSpan.FromSeconds(30));
             try
             {
-                return await _http.GetByteArrayAsync(url, legCts.Token).ConfigureAwait(false);
+                var data = await _http.GetByteArrayAsync(url, legCts.Token).ConfigureAwait(false);
+                // A chunk is named by its SHA-256: bytes that don't hash to it are a failed attempt,
+                // never cached under that name.
+                if (!string.Equals(Convert.ToHexString(SHA256.HashData(data)), hash, StringComparison.OrdinalIgnoreCase))
+                    throw new InvalidDataException($"Chunk {hash} failed verification.");
+                return data;
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {

@@ -112,10 +112,18 @@ public class JobTests
     public async Task UpdateFetchesOnlyMissingChunksAndDeletesRemovedFiles()
     {
         var (site, updater, build2) = await InstallBuild1ThenPublishBuild2();
+        BuildManifest Manifest(string id) => JsonSerializer.Deserialize<BuildManifest>(File.ReadAllText(Path.Combine(site.Dir, "manifests", id + ".json")), BuildManifest.JsonOpts)!;
+        string Served(string hash) => Path.Combine(site.Dir, "chunks", hash[..2], hash);
         // Chunks the install already holds are taken off the server: asking for one fails the update.
-        var manifest1 = JsonSerializer.Deserialize<BuildManifest>(File.ReadAllText(Path.Combine(site.Dir, "manifests", "1.json")), BuildManifest.JsonOpts)!;
-        foreach (var chunk in manifest1.Files.SelectMany(f => f.Chunks))
-            File.Delete(Path.Combine(site.Dir, "chunks", chunk.H[..2], chunk.H));
+        foreach (var chunk in Manifest("1").Files.SelectMany(f => f.Chunks))
+            File.Delete(Served(chunk.H));
+        // The server sends Big.bin's new chunk corrupted: that update fails, and once the server sends
+        // it right, the next one goes through instead of reusing the bad bytes.
+        var changed = Served(Manifest("2").Files.Single(f => f.Path.EndsWith("Big.bin")).Chunks[1].H);
+        var good = File.ReadAllBytes(changed);
+        File.WriteAllBytes(changed, new byte[good.Length]);
+        await Assert.ThrowsAsync<HttpRequestException>(() => Update(updater));
+        File.WriteAllBytes(changed, good);
 
         Assert.Equal([UpdateKind.Delta], await Update(updater));
 

@@ -227,36 +227,36 @@ public sealed class UpdateService
         var oldByPath = oldManifest.Files.ToDictionary(f => f.Path, StringComparer.OrdinalIgnoreCase);
         Dictionary<string, FileStream> openOld = new(StringComparer.OrdinalIgnoreCase);
         var sideFiles = new List<(string side, string final)>();
-        long need = newManifest.Files.Where(f =>
+        long rebuildTotal = newManifest.Files.Where(f =>
             !oldByPath.TryGetValue(f.Path, out var o) || !ChunkListsEqual(o, f)).Sum(f => f.Size);
-        long done2 = 0;
+        long rebuildDone = 0;
         try
         {
-            foreach (var ff in newManifest.Files)
+            foreach (var newFile in newManifest.Files)
             {
                 ct.ThrowIfCancellationRequested();
-                if (oldByPath.TryGetValue(ff.Path, out var oo) && ChunkListsEqual(oo, ff))
+                if (oldByPath.TryGetValue(newFile.Path, out var oldFile) && ChunkListsEqual(oldFile, newFile))
                     continue;
                 // changed file -> side temp, moved into place once every file is rebuilt
-                var finalPath = ResolveUnder(LauncherConfig.GameDir, ff.Path);
+                var finalPath = ResolveUnder(LauncherConfig.GameDir, newFile.Path);
                 var side = finalPath + ".delta-tmp";
                 Directory.CreateDirectory(Path.GetDirectoryName(side)!);
                 using (var outFs = new FileStream(side, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20))
                 using (var fileSha = SHA256.Create())
                 {
-                    foreach (var ch in ff.Chunks)
+                    foreach (var ch in newFile.Chunks)
                     {
                         var buf = oldIndex.TryGetValue(ch.H, out var loc)
                             ? ReadOldChunk(openOld, loc)
                             : File.ReadAllBytes(ResolveUnder(LauncherConfig.ChunkCacheDir, ch.H));
                         outFs.Write(buf, 0, buf.Length);
                         fileSha.TransformBlock(buf, 0, buf.Length, null, 0);
-                        done2 += buf.Length;
-                        onProgress(ProgressReport.Of(Phase.Extract, done2, need));
+                        rebuildDone += buf.Length;
+                        onProgress(ProgressReport.Of(Phase.Extract, rebuildDone, rebuildTotal));
                     }
                     fileSha.TransformFinalBlock(Array.Empty<byte>(), 0, 0);
-                    if (!string.Equals(Convert.ToHexString(fileSha.Hash!).ToLowerInvariant(), ff.Sha256, StringComparison.OrdinalIgnoreCase))
-                        throw new InvalidDataException($"Reconstructed file failed verification: {ff.Path}");
+                    if (!string.Equals(Convert.ToHexString(fileSha.Hash!).ToLowerInvariant(), newFile.Sha256, StringComparison.OrdinalIgnoreCase))
+                        throw new InvalidDataException($"Reconstructed file failed verification: {newFile.Path}");
                 }
                 sideFiles.Add((side, finalPath));
             }

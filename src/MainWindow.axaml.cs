@@ -272,15 +272,15 @@ public partial class MainWindow : Window
             };
 
             // Without a known total, show just the done count.
-            var total = p.Total > 0 ? FormatBytes(p.Done) + " / " + FormatBytes(p.Total) : FormatBytes(p.Done);
+            var detail = p.Total > 0 ? FormatBytes(p.Done) + " / " + FormatBytes(p.Total) : FormatBytes(p.Done);
 
             // Speed only makes sense while downloading real bytes.
             if (p.Phase == Phase.Download && rate is { } bps && bps > 0)
             {
-                total += "   ·   " + FormatBytes((long)bps) + "/s";
+                detail += "   ·   " + FormatBytes((long)bps) + "/s";
             }
 
-            DetailText.Text = total;
+            DetailText.Text = detail;
             DetailText.IsVisible = true;
         });
     }

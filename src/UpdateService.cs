@@ -64,9 +64,9 @@ public sealed class UpdateService
         {
             try
             {
-                using var legCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-                legCts.CancelAfter(TimeSpan.FromSeconds(15));
-                var json = await _http.GetStringAsync(LauncherConfig.VersionUrl, legCts.Token).ConfigureAwait(false);
+                using var attemptCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                attemptCts.CancelAfter(TimeSpan.FromSeconds(15));
+                var json = await _http.GetStringAsync(LauncherConfig.VersionUrl, attemptCts.Token).ConfigureAwait(false);
                 return JsonSerializer.Deserialize<VersionInfo>(json);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
@@ -361,11 +361,11 @@ public sealed class UpdateService
             ct.ThrowIfCancellationRequested();
             // per-attempt timeout: without it, a stalled stream would hold the
             // attempt open indefinitely and the retries would never fire.
-            using var legCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-            legCts.CancelAfter(TimeSpan.FromSeconds(30));
+            using var attemptCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            attemptCts.CancelAfter(TimeSpan.FromSeconds(30));
             try
             {
-                var data = await _http.GetByteArrayAsync(url, legCts.Token).ConfigureAwait(false);
+                var data = await _http.GetByteArrayAsync(url, attemptCts.Token).ConfigureAwait(false);
                 // A chunk is named by its SHA-256: bytes that don't hash to it are a failed attempt,
                 // never cached under that name.
                 if (!string.Equals(Convert.ToHexString(SHA256.HashData(data)), hash, StringComparison.OrdinalIgnoreCase))

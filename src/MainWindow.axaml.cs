@@ -312,7 +312,7 @@ public partial class MainWindow : Window
         {
             // Too soon to re-anchor; if we already have an estimate, hold the
             // last one on screen so the readout doesn't flicker between ticks.
-            return _meterBps > 0 ? _meterBps : (double?)null;
+            return _meterBps > 0 ? _meterBps : null;
         }
 
         var delta = p.Done - _meterBytes;
@@ -323,7 +323,7 @@ public partial class MainWindow : Window
         // anchor has already moved to the current point, so the next window measures from here.
         // Meanwhile the last estimate stays on screen.
         if (delta <= 0)
-            return _meterBps > 0 ? _meterBps : (double?)null;
+            return _meterBps > 0 ? _meterBps : null;
 
         var bps = delta / elapsed;
         // Light smoothing so a burst doesn't make the speed jump.
